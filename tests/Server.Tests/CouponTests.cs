@@ -59,8 +59,9 @@ namespace Tests {
 				text.Append($" {_packet.getInt32()}");
 				for(int n = _packet.getByte(); n > 0; n--) text.Append($" {_packet.getShort()}:{_packet.getInt32()}:{_packet.getInt32()}");
 			} else {
-				ErrorCoupon reason;
-				text.Append($" {_packet.getByte()} {reason = (ErrorCoupon)_packet.getByte()} {_packet.getString()}");
+				byte error			= _packet.getByte();
+				ErrorCoupon reason	= (ErrorCoupon)_packet.getByte();
+				text.Append($" {error} {reason} {_packet.getString()}");
 				if(reason == ErrorCoupon.COUPON_COUNT_OVER) text.Append($" {_packet.getInt32()}");
 			}
 			return text.ToString();
