@@ -44,7 +44,7 @@ namespace Tests {
 			COUPON is at _port, COUPON_TEST at _test_port. */
 		ServerCoupon client(string _game_id, int _port = 1, int _test_port = 1, bool _test = false)
 		{
-			ServerInfo.set(1001, 100, new List<ServerInfo> { new ServerInfo("127.0.0.1", _port), new ServerInfo("localhost", _test_port) }, _test);
+			ServerInfo.set(1001, 100, new List<ServerInfo> { new ServerInfo("127.0.0.1", _port), new ServerInfo("127.0.0.1", _test_port) }, _test);
 			ServerCoupon coupon	= new ServerCoupon(_game_id);
 			coupon.onReceiveListener		+= (type, packet) => m_events.Add(read(packet));
 			coupon.onConnectFailedListener	+= (type, packet, e) => m_events.Add("failed " + e?.GetType().Name);
