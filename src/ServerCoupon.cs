@@ -59,7 +59,10 @@ namespace Server {
 			// base64인코딩모드로 사용중이거나 자체적으로 판단하여 서버측에서 base64 인코딩인 경우 base64 디코딩 해준다.
 			if(ServerInfo.BASE64_ENCODING || Encoding.Default.GetString(_buff, 2, 2).CompareTo("}}") == 0) {
 				Log.i(DEBUG_TAG, "PacketProc .. Base64 '{0}'", Encoding.Default.GetString(_buff, 2, _length - 2));
-				_buff	= Common.Base64.Base64.decode(_buff, 4, _length - 4);
+				// The base64 holds what follows the length, as in sendPacket: it goes back at offset 2.
+				byte[] bDecoded	= Common.Base64.Base64.decode(_buff, 4, _length - 4);
+				_buff	= new byte[bDecoded.Length + 2];
+				Array.Copy(bDecoded, 0, _buff, 2, bDecoded.Length);
 			}
 
 			PacketBuffer packet = new PacketBuffer(_buff);

@@ -122,13 +122,14 @@ public class CouponServer {
 		}
 	}
 
-	/** 	길이를 붙여 보낸다. base64 이면 길이를 포함한 패킷 전체를 "}}" 뒤에 base64 로 싣는다. */
+	/** 	길이를 붙여 보낸다. base64 이면 길이 뒤의 바이트를 "}}" 뒤에 base64 로 싣는다. */
 	private static void send(Stream _stream, bool _base64, Action<BinaryWriter> _body)
 	{
 		MemoryStream body	= new MemoryStream();
 		_body(new BinaryWriter(body));
-		byte[] packet	= frame(body.ToArray());
-		if(_base64) packet	= frame(Encoding.ASCII.GetBytes("}}" + Convert.ToBase64String(packet)));
+		byte[] packet	= body.ToArray();
+		if(_base64) packet	= Encoding.ASCII.GetBytes("}}" + Convert.ToBase64String(packet));
+		packet	= frame(packet);
 		_stream.Write(packet, 0, packet.Length);
 	}
 

@@ -104,7 +104,7 @@ namespace Tests {
 			byte[] plain	= { 28, 0, (byte)ServerPacket.COUPON, 7, 0, 0, 0, 2,
 								0xE9, 0x03, 10, 0, 0, 0, 4, 0, 0, 0,		// 1001, 10, 4
 								0xEA, 0x03, 5, 0, 0, 0, 0, 0, 0, 0 };		// 1002, 5, 0
-			byte[] base64	= Encoding.ASCII.GetBytes("  }}" + Convert.ToBase64String(plain));
+			byte[] base64	= Encoding.ASCII.GetBytes("  }}" + Convert.ToBase64String(plain, 2, plain.Length - 2));
 			base64[0]		= (byte)base64.Length;
 			base64[1]		= 0;
 			ServerCoupon coupon	= client("game");
