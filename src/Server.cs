@@ -229,7 +229,8 @@ namespace Server {
 				byte[] temp_buffer	= new byte[BUFFER_TEMP_MAX];
 
 				while(!m_bIsInterrupt) {
-					if(mSocket.Available > 0) {
+					// Readable with nothing available means the server closed the connection.
+					if(mSocket.Poll(0, SelectMode.SelectRead)) {
 						// Caps each read so the data always fits in recv_buffer. For example, with
 						// 9000 bytes buffered, at most 1000 more bytes are read.
 						int nRecvMax	= Math.Min(BUFFER_TEMP_MAX, BUFFER_MAX - nOffsetLen);
@@ -238,7 +239,7 @@ namespace Server {
 						if(nBuffLen > 0) {
 							for(int i=0; i<nBuffLen; i++) recv_buffer[nOffsetLen+i] = temp_buffer[i];
 							nOffsetLen	+= nBuffLen;
-						}
+						} else m_bIsInterrupt	= true;		// closed: the loop ends as on setInterrupt
 
 						// Extracts every complete packet from the buffer. A partial packet stays
 						// buffered until more bytes arrive.

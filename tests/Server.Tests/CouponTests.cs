@@ -183,7 +183,7 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void ReceiveLoopSplitsJoinedPacketsJoinsSplitOnesAndRejectsShortLengths()
+		public void ReceiveLoopSplitsJoinedPacketsJoinsSplitOnesNoticesACloseAndRejectsShortLengths()
 		{
 			ServerInfo.BASE64_ENCODING	= false;
 			ServerCoupon coupon	= client("alice", m_nPort);
@@ -199,6 +199,13 @@ namespace Tests {
 				Assert.Equal("COUPON 8", next());
 				Assert.Equal("disconnect", next());
 			}
+
+			coupon.startServer(ClientPacket.COUPON, (byte)1, "X");
+			using(TcpClient peer = accept()) {
+				BinaryReader request	= new BinaryReader(peer.GetStream());
+				request.ReadBytes(request.ReadInt16() - 2);			// the whole request, then a close with no reply
+			}
+			Assert.Equal("disconnect", next());
 
 			coupon.startServer(ClientPacket.COUPON, (byte)1, "X");
 			using(TcpClient peer = accept()) {
