@@ -295,8 +295,8 @@ namespace Server {
 							Log.i(DEBUG_TAG, "close exception {0}", e.Message);
 						}
 						mSocket.Disconnect(false);
-						mSocket.Close();
 					}
+					mSocket.Close();
 
 					mSocket	= null;
 				}
