@@ -337,6 +337,7 @@ namespace Server {
 			bool bResult = false;
 
 			try {
+				Socket socket	= mSocket;		// the worker may null mSocket meanwhile
 				// Base64 frame layout: 2-byte length, the marker "}}", then the base64 of
 				// everything after the original length field. The length counts the 4 header
 				// bytes. For example, 12 base64 bytes are sent as a 16-byte packet.
@@ -351,17 +352,17 @@ namespace Server {
 					Array.Copy(bBase64, 0, bPacket, 4, nBase64Len);
 					Parse.setShort((short)(nBase64Len + 4), bPacket, 0);		// PacketLen setting
 
-					if(mSocket != null) mSocket.Send(bPacket, 0, nBase64Len + 4, SocketFlags.None);
+					if(socket != null) socket.Send(bPacket, 0, nBase64Len + 4, SocketFlags.None);
 				} else {
 					// Plain mode writes the length into the caller's buffer in place, overwriting
 					// its first 2 bytes.
 					Parse.setShort((short)_len, _data, 0);
-					if(mSocket != null) mSocket.Send(_data, 0, _len, SocketFlags.None);
+					if(socket != null) socket.Send(_data, 0, _len, SocketFlags.None);
 				}
 				
-				// When there is no socket, nothing is sent, yet this still reports true.
-				bResult		= true;
-			} catch(SocketException e) {
+				// When there is no socket, nothing is sent and this reports false.
+				bResult		= socket != null;
+			} catch(Exception e) when(e is SocketException || e is ObjectDisposedException) {
 				Log.i(DEBUG_TAG, e.StackTrace);
 			}
 			
