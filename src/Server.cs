@@ -258,7 +258,7 @@ namespace Server {
 								if(m_bFlagLog) Log.i(DEBUG_TAG, "run .. {0} Packet length : {1}", getType(), nLen);
 								if(onProgressListener != null) onProgressListener(getType(), (byte)m_nLastPacket,  State.RECEIVED);
 
-								this.packetProc( recv_buffer, (int)nLen );
+								this.packetProc( recv_buffer, nLen );
 
 								// Shifts the leftover bytes to the front so the next length prefix
 								// is always at offset 0. For example, with 30 bytes buffered and a
