@@ -377,8 +377,7 @@ namespace Server {
 		
 			nOffset += Common.Parse.setByte((byte)ClientPacket.REMOVE, buff, nOffset);
 
-			if(this.sendPacket(buff, nOffset)) {
-			}
+			this.sendPacket(buff, nOffset);
 		}
 
 	}
